@@ -77,9 +77,10 @@ namespace VideoDetection
                                                 // Only corners turning by more than
                                                 // DefaultFittingAngle degrees count, so almost
                                                 // straight vertices are dropped before the
-                                                // four-point test.
+                                                // four-point test. The turn from edge j to edge
+                                                // j + 1 is at point j + 1.
                                                 if (angle > DefaultFittingAngle)
-                                                    points.Add(approxContour.ToArray()[j]);
+                                                    points.Add(approxContour.ToArray()[(j + 1) % edges.Length]);
                                             }
 
                                             if (points.Count == 4)

@@ -1066,7 +1066,7 @@ namespace LaserService.Model
         {
             try
             {
-                var image = Image.FromFile(fileName);
+                var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(fileName)));
                 using (var gr = Graphics.FromImage(image))
                 {
                     var zone = _engine.Zone;
@@ -1085,7 +1085,8 @@ namespace LaserService.Model
                     }
                 }
                 var fileNameExt = Config.Constants.APPDIR + $"\\{AppName}\\" + ClbImageFile[(int)Calibration.DetectionZone];
-                image.Save(fileNameExt);
+                using (var stream = new FileStream(fileNameExt, FileMode.Create))
+                    image.Save(stream, image.RawFormat);
                 image.Dispose();
                 return true;
             }
