@@ -169,7 +169,11 @@ namespace LaserService.Tests
             Assert.Equal(0, PrepareGrabberExt(Scene.ScreenJson, settings));
             SGrabber.SetCursorPos(0, 0);
             Assert.Equal(0, ShootingStart(settings));
-            Assert.True(ShootUntil(cam + "/view.png", "{\"X\":963,\"Y\":542}"));
+            bool clicked = false;
+            string mouse = Scene.NativeStderr(() => clicked = ShootUntil(cam + "/view.png", "{\"X\":963,\"Y\":542}"));
+            Assert.True(clicked);
+            Assert.Contains("LEFTDOWN at 963,542", mouse);
+            Assert.Contains("LEFTUP at 963,542", mouse);
             Assert.Equal(0, ShootingStop(settings));
         }
 

@@ -130,6 +130,15 @@ namespace LaserService.Tests
         }
 
         [Fact]
+        public void RightClickSendsTheRightButton()
+        {
+            string mouse = Scene.NativeStderr(() => SGrabber.RightClick(10, 20));
+            Assert.Contains("RIGHTDOWN at 10,20", mouse);
+            Assert.Contains("RIGHTUP at 10,20", mouse);
+            Assert.DoesNotContain("LEFT", mouse);
+        }
+
+        [Fact]
         public void ParametersFallBackOutsideTheirRanges()
         {
             var param = new DetectionParam { DeadZone = 0, NumberOfChannels = 9, Threshold = 31, IndexCanny = 7 };

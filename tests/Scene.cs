@@ -61,6 +61,32 @@ namespace LaserService.Tests
                 graphics.FillPolygon(brush, polygon);
         }
 
+        [DllImport("libc")]
+        static extern int dup(int fd);
+
+        [DllImport("libc")]
+        static extern int dup2(int fd, int fd2);
+
+        /// <summary>What native code (the mouse) writes to stderr while the action runs.</summary>
+        public static string NativeStderr(Action action)
+        {
+            string file = Path.GetTempFileName();
+            int saved = dup(2);
+            using (var stream = File.OpenWrite(file))
+            {
+                dup2((int)stream.SafeFileHandle.DangerousGetHandle(), 2);
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    dup2(saved, 2);
+                }
+            }
+            return File.ReadAllText(file);
+        }
+
         /// <summary>Polls until the condition holds or the timeout passes.</summary>
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
         {
