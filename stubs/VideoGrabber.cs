@@ -421,21 +421,21 @@ namespace VidGrabNoForm
             return setting;
         }
 
+        /// <summary>SetDefault puts the default; other values are kept within the range.</summary>
+        static bool Set(Setting setting, bool auto, bool setDefault, int value)
+        {
+            setting.Auto = auto;
+            setting.Value = setDefault ? SettingDefault : Math.Max(SettingMin, Math.Min(SettingMax, value));
+            return true;
+        }
+
         public bool IsCameraControlSettingAvailable(TCameraControl control) => _device != null;
         public bool CameraControlAuto(TCameraControl control) => CameraControl(control).Auto;
         public int CameraControlValue(TCameraControl control) => CameraControl(control).Value;
         public int CameraControlMin(TCameraControl control) => SettingMin;
         public int CameraControlMax(TCameraControl control) => SettingMax;
 
-        public bool SetCameraControl(TCameraControl control, bool auto, bool setDefault, int value)
-        {
-            if (_device == null)
-                return false;
-            Setting setting = CameraControl(control);
-            setting.Auto = auto;
-            setting.Value = setDefault ? SettingDefault : Math.Max(SettingMin, Math.Min(SettingMax, value));
-            return true;
-        }
+        public bool SetCameraControl(TCameraControl control, bool auto, bool setDefault, int value) => _device != null && Set(CameraControl(control), auto, setDefault, value);
 
         public bool IsVideoQualitySettingAvailable(TVideoQuality quality) => _device != null;
         public bool VideoQualityAuto(TVideoQuality quality) => Quality(quality).Auto;
@@ -444,15 +444,7 @@ namespace VidGrabNoForm
         public int VideoQualityMax(TVideoQuality quality) => SettingMax;
         public int VideoQualityDefault(TVideoQuality quality) => SettingDefault;
 
-        public bool SetVideoQuality(TVideoQuality quality, bool auto, bool setDefault, int value)
-        {
-            if (_device == null)
-                return false;
-            Setting setting = Quality(quality);
-            setting.Auto = auto;
-            setting.Value = setDefault ? SettingDefault : Math.Max(SettingMin, Math.Min(SettingMax, value));
-            return true;
-        }
+        public bool SetVideoQuality(TVideoQuality quality, bool auto, bool setDefault, int value) => _device != null && Set(Quality(quality), auto, setDefault, value);
 
         public bool IsVideoControlModeAvailable(TVideoControl control) => _device != null;
 
