@@ -114,6 +114,9 @@ namespace LaserService.Tests
             Assert.Equal(0, SetDetectionZone(zone, settings));
             Assert.Equal(zone, GetDetectionZone());
             Assert.Equal(11, SetDetectionZone("[{\"X\":1,\"Y\":1},{\"X\":9,\"Y\":1},{\"X\":9,\"Y\":9}]", settings));
+            // A slightly tilted top edge is levelled, and the zone read back shows it so.
+            Assert.Equal(0, SetDetectionZone(zone.Replace("{\"X\":540,\"Y\":80}", "{\"X\":540,\"Y\":90}"), settings));
+            Assert.Equal(zone, GetDetectionZone());
             Assert.Equal(0, DrawDetectionZone(1));
             using (var drawn = ReadImage(Scene.AppFolder + "\\CalibrationZone.png"))
             {
@@ -135,11 +138,13 @@ namespace LaserService.Tests
             Scene.Draw(cam + "/view.png", 640, 480, g => Scene.Fill(g, 220, corners));
             Assert.Equal(0, CalibrationShot(2));
             Assert.Equal(0, CalibrationEnd(2, settings));
+            // The slightly tilted top and bottom edges come back levelled to their outer corners.
+            var levelled = new[] { new Point(100, 80), new Point(540, 80), new Point(560, 400), new Point(80, 400) };
             var zone = JsonConvert.DeserializeObject<SPoint[]>(GetDetectionZone());
             for (int i = 0; i < 4; i++)
             {
-                Assert.InRange(zone[i].X, corners[i].X - 4, corners[i].X + 4);
-                Assert.InRange(zone[i].Y, corners[i].Y - 4, corners[i].Y + 4);
+                Assert.InRange(zone[i].X, levelled[i].X - 4, levelled[i].X + 4);
+                Assert.InRange(zone[i].Y, levelled[i].Y - 4, levelled[i].Y + 4);
             }
         }
 
@@ -193,6 +198,8 @@ namespace LaserService.Tests
             var saved = JsonConvert.DeserializeObject<AppConfig>(LoadConfiguration(settings));
             Assert.Equal(5, saved.Zone.SX);
             Assert.Equal(-3, saved.Zone.SY);
+            File.WriteAllText(Scene.AppFolder + "\\broken.cfg", "{");
+            Assert.Equal(15, AdjustmentStop("broken.cfg"));
         }
 
         [Fact]
@@ -296,6 +303,15 @@ namespace LaserService.Tests
             using (var logo = new Bitmap(20, 10))
                 grabber.SetLogo(logo, TLogoLayout.lg_Center);
             Assert.True(own.LogoDisplayed);
+            // Reinitialised on the same grabber, it handles each event once.
+            Assert.True(grabber.ReinitGrabber(own, null, 3, new DetectionParam(), new DetectionZone()));
+            int started = 0;
+            grabber.SetupCameraParamsInControls = () => started++;
+            Assert.True(grabber.Start(false));
+            Assert.Equal(1, started);
+            // The start delay works again after it was stopped.
+            grabber.StopDelay();
+            Assert.True(grabber.Start(true));
             grabber.Close();
             Assert.Same(own, grabber.Grabber);
             Assert.Equal(SGrabber.SMode.Closed, grabber.Mode);

@@ -39,6 +39,9 @@ namespace LaserService.Tests
             Assert.True(zone.CorrectHorizon());
             Assert.Equal(80, zone[Coordinate.TopRight].Y);
             Assert.Equal(404, zone[Coordinate.BottomRight].Y);
+            // The saved corners and the mapping follow the levelled edge.
+            Assert.Equal(80, zone.Coordinates[Coordinate.TopRight].Y);
+            Assert.Equal(new Point(1920, 1080), zone.GetTargetPoint(579, 403));
             Assert.False(Zone(new Point(100, 80), new Point(540, 130), new Point(580, 400), new Point(60, 400)).CorrectHorizon());
         }
 
@@ -52,6 +55,9 @@ namespace LaserService.Tests
             Assert.True(zone.IsEmpty);
             Assert.Equal(0, zone.SX);
             Assert.Equal(new Size(2, 2), zone.MinField);
+            zone.Coordinates = null;
+            Assert.False(zone.InitCoordinates());
+            Assert.True(zone.IsEmpty);
         }
 
         [Fact]
@@ -60,7 +66,7 @@ namespace LaserService.Tests
             var zone = new DetectionZone { CameraResolution = new Size(16, 8), SensitivityLevel = 7 };
             zone.SetAllCoordinates(new[] { new Point(4, 2), new Point(12, 2), new Point(12, 6), new Point(4, 6) });
             int across = 0, down = 0;
-            Assert.Equal("00000000 00777700 00777700 00777700", zone.GetSensitivityMatrix(ref across, ref down));
+            Assert.Equal("00000000 00777700 00777700 00000000", zone.GetSensitivityMatrix(ref across, ref down));
             Assert.Equal(8, across);
             Assert.Equal(4, down);
         }
@@ -97,10 +103,15 @@ namespace LaserService.Tests
             Assert.False(logic.RunLogic(0, 1, 100, 100));
             Assert.False(logic.RunLogic(0, 3, 100, 100));
             Assert.True(logic.RunLogic(0, 4, 100, 100));
+            // A spot that stays within the default radius of 50 is steady; one that reaches it is not.
+            var near = new DetectionLogic(1, 2, 3);
+            near.Prepare();
+            Assert.False(near.RunLogic(0, 1, 100, 100));
+            Assert.True(near.RunLogic(0, 4, 120, 100));
             var moved = new DetectionLogic(1, 2, 3);
             moved.Prepare();
             Assert.False(moved.RunLogic(0, 1, 100, 100));
-            Assert.False(moved.RunLogic(0, 4, 120, 100));
+            Assert.False(moved.RunLogic(0, 4, 130, 140));
         }
 
         [Fact]
@@ -121,11 +132,16 @@ namespace LaserService.Tests
             Assert.False(logic.RunLogic(0, 1, 100, 100));
             Assert.True(logic.RunLogic(0, 2, 100, 100));
             Assert.Equal(AutomationFireMode.RunOn, logic.Single.AutomaticFire);
-            // More misses than allowed since the hit: the end of the dead zone ends automatic fire.
-            logic.Single.MissedDetecionInAutomationFire = DetectionLogic.MaxMissedDetection + 1;
+            // The dead zone ends, then the spot misses twice: more misses than allowed end
+            // automatic fire, and the next start resets it.
             Assert.False(logic.RunLogic(0, 4, 300, 300));
-            Assert.Equal(AutomationFireMode.End, logic.Single.AutomaticFire);
             Assert.False(logic.RunLogic(0, 5, 300, 300));
+            Assert.False(logic.RunLogic(0, 6, 500, 500));
+            Assert.Equal(AutomationFireMode.RunOn, logic.Single.AutomaticFire);
+            Assert.False(logic.RunLogic(0, 7, 500, 500));
+            Assert.False(logic.RunLogic(0, 8, 700, 700));
+            Assert.Equal(AutomationFireMode.End, logic.Single.AutomaticFire);
+            Assert.False(logic.RunLogic(0, 9, 700, 700));
             Assert.Equal(AutomationFireMode.Undefined, logic.Single.AutomaticFire);
         }
 

@@ -64,6 +64,7 @@ namespace VideoDetection
 		public LogicValue()
 		{
 			DefaultInit(DetectionLogic.DefaultDeadZone, DetectionLogic.DefaultThreshold);
+			Resolution = DetectionLogic.DefaultResolution;
 		}
         public LogicValue(LogicValue logic, int index)
         {
@@ -72,6 +73,7 @@ namespace VideoDetection
             Index = index;
             DeadZone = logic.DeadZone;
 			Threshold = logic.Threshold;
+			Resolution = logic.Resolution;
 		}
 
 		#endregion
@@ -181,16 +183,13 @@ namespace VideoDetection
                 StartLogic = true;
                 ShotIsMade = false;        
                 FirstFrame = frame;
-                // More than MaxMissedDetection misses since the last hit ends automatic fire; the
-                // next start resets it to Undefined.
-                if (MissedDetecionInAutomationFire > DetectionLogic.MaxMissedDetection)
-                    AutomaticFire = AutomationFireMode.End;
             }
             if (!ShotIsMade && frame - FirstFrame >= Threshold)
             {
                 if (OnHit(x, y))
                 {
                     ShotIsMade = true;
+                    FirstFrame = frame;
                     MissedDetecionInAutomationFire = 0;
                     AutomaticFire = AutomationFireMode.RunOn;
                     return true;
@@ -199,6 +198,10 @@ namespace VideoDetection
                 {
                     MissedDetecionInAutomationFire++;
                     StartLogic = true;
+                    // More than MaxMissedDetection misses since the last hit end automatic fire;
+                    // the next start resets it to Undefined.
+                    if (MissedDetecionInAutomationFire > DetectionLogic.MaxMissedDetection && AutomaticFire == AutomationFireMode.RunOn)
+                        AutomaticFire = AutomationFireMode.End;
                 }
             }
 
@@ -216,7 +219,7 @@ namespace VideoDetection
             {
                 int x1 = x - X;
                 int y1 = y - Y;
-                return x1 * x1 + y1 * y1 < SquareResolution;
+                return (long)x1 * x1 + (long)y1 * y1 < SquareResolution;
             }
         }
 

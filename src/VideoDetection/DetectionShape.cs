@@ -31,14 +31,16 @@ namespace VideoDetection
                 double cannyThreshold = v[0];
                 double cannyThresholdLinking = v[1];
 
-                Image<Bgr, Byte> image1 = new Image<Bgr, Byte>(fileName1);
-                Image<Bgr, Byte> image2 = new Image<Bgr, Byte>(fileName2);
-
+                using (Image<Bgr, Byte> image1 = new Image<Bgr, Byte>(fileName1))
+                using (Image<Bgr, Byte> image2 = new Image<Bgr, Byte>(fileName2))
                 using (Image<Bgr, byte> vertex = new Image<Bgr, byte>(image1.Size))
                 {
                     CvInvoke.AbsDiff(image1, image2, vertex);
 
-                    using (Image<Gray, byte> cannyEdges = vertex.Convert<Gray, byte>().PyrDown().PyrUp().Canny(cannyThreshold, cannyThresholdLinking))
+                    using (Image<Gray, byte> gray = vertex.Convert<Gray, byte>())
+                    using (Image<Gray, byte> down = gray.PyrDown())
+                    using (Image<Gray, byte> up = down.PyrUp())
+                    using (Image<Gray, byte> cannyEdges = up.Canny(cannyThreshold, cannyThresholdLinking))
                     {
 						cannyEdges._EqualizeHist();
                         cannyEdges._SmoothGaussian(3);
@@ -129,9 +131,8 @@ namespace VideoDetection
 
 					if (found != null)
 					{
-						// The averaged polygon is assigned only to a local and is not stored in
-						// the list.
-						found = CalculateMediane(found, current);
+						// The averaged polygon takes the place of the one found.
+						polygons[polygons.IndexOf(found)] = CalculateMediane(found, current);
 						polygons.RemoveAt(i);
 					}
 		        }

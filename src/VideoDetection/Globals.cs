@@ -361,7 +361,7 @@ namespace VideoDetection
             string step  = "";
             for (int y = 0; y < cameraHeight; y++)
             {
-                if (y >= GetMatrixCoordinate(Coordinate.Min).Y && !(y > GetMatrixCoordinate(Coordinate.Max).Y)) step += bits;
+                if (y >= GetMatrixCoordinate(Coordinate.Min).Y && y < GetMatrixCoordinate(Coordinate.Max).Y) step += bits;
                 else step += zeros;
             }
             step = step.TrimEnd(' ');
@@ -400,7 +400,7 @@ namespace VideoDetection
                 float Y         = p.Y / _aspectHeightRatio;
                 float R         = Y * _sizeRatio + TopWidth;
                 float y         = Y + _pixels[0].Y - _minFieldHeight2;
-                float bottomDff = _pixels[3].Y - y;
+                float bottomDff = _pixels[3].Y - y - _minFieldHeight2;
                 float R1        = bottomDff * _tangent1;
                 float vx        = (p.X * R / TargetWidth + R1);
                 float x         = vx + _pixels[3].X - _minFieldWidth2;
@@ -430,6 +430,7 @@ namespace VideoDetection
                 }
                 return true;
             }
+            Coordinates = new SPoint[4];
             ClearZone();
             return false;
         }
@@ -621,7 +622,10 @@ namespace VideoDetection
                 int y = isTop ? Math.Min(_pixels[second].Y, _pixels[second + 1].Y) : Math.Max(_pixels[second].Y, _pixels[second + 1].Y);
                 _pixels[second].Y = y;
                 _pixels[second + 1].Y = y;
-                SetMatrix();
+                // The levelled corners go through SetAllCoordinates, so the saved corners, the
+                // grid and the mapping all follow them.
+                SetAllCoordinates(_pixels);
+                SetTargetRegion(TargetRegion);
                 return true;
             }
             return angle == 0f;

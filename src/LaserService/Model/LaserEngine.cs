@@ -234,6 +234,8 @@ namespace LaserService.Model
                 return SGrabber.StatusCode.GRABBER_WrongZoneCoordinates;
             }
             DebugOut("Переданы координаты зоны обнаружения: " + points[0].XY + ", " + points[1].XY + ", " + points[2].XY + ", " + points[3].XY);
+            if (_engine == null)
+                return SGrabber.StatusCode.GRABBER_NotExist;
             var zone = _engine.Zone;
             if (zone.SetAllCoordinates(points.Select(p => (Point) p).ToArray()) && zone.CorrectHorizon())
             {
@@ -993,7 +995,9 @@ namespace LaserService.Model
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
                     };
-                    Process.Start(startInfo);
+                    Process.Start(startInfo)?.Dispose();
+                    foreach (var process in processes)
+                        process.Dispose();
                     DebugOut("Процесс " + serviceName + " остановлен");
                     return SGrabber.StatusCode.NoError;
                 }
@@ -1064,9 +1068,10 @@ namespace LaserService.Model
 
         private bool DrawZone(string fileName, bool active)
         {
+            Image image = null;
             try
             {
-                var image = Image.FromStream(new MemoryStream(File.ReadAllBytes(fileName)));
+                image = Image.FromStream(new MemoryStream(File.ReadAllBytes(fileName)));
                 using (var gr = Graphics.FromImage(image))
                 {
                     var zone = _engine.Zone;
@@ -1080,17 +1085,21 @@ namespace LaserService.Model
                     gr.DrawLine(pen, zone[Coordinate.BottomLeft], zone[Coordinate.TopLeft]);
                     if (active)
                     {
-                        var brush = new SolidBrush(Color.FromArgb(64, DefaultMaskColor));
-                        gr.FillPolygon(brush, zone.Pixels);
+                        using (var brush = new SolidBrush(Color.FromArgb(64, DefaultMaskColor)))
+                            gr.FillPolygon(brush, zone.Pixels);
                     }
+                    pen.Dispose();
                 }
                 var fileNameExt = Config.Constants.APPDIR + $"\\{AppName}\\" + ClbImageFile[(int)Calibration.DetectionZone];
                 using (var stream = new FileStream(fileNameExt, FileMode.Create))
                     image.Save(stream, image.RawFormat);
-                image.Dispose();
                 return true;
             }
             catch { }
+            finally
+            {
+                image?.Dispose();
+            }
             return false;
         }
 
@@ -1191,6 +1200,11 @@ namespace LaserService.Model
             if (mode == SGrabber.SMode.Adjustment)
             {
                 var config = AppConfig.Load(fileName);
+                if (config == null)
+                {
+                    DebugOut("Не удалось считать файл конфигурации " + fileName);
+                    return SGrabber.StatusCode.GRABBER_ErrorLoadConfiguration;
+                }
                 config.Zone.SX = _engine.Zone.SX;
                 config.Zone.SY = _engine.Zone.SY;
                 DebugTitle($"Установлена поправка: {config.Zone.SX} x {config.Zone.SY}");
