@@ -40,7 +40,7 @@ namespace Config
         public AppConfig(string fileName) : this()
         {
             // Only the file name part is kept, so any given directory is ignored.
-            if (!String.IsNullOrEmpty(fileName)) FileName = Constants.APPDIR + "\\TheDefender2\\" + Path.GetFileName(fileName);
+            if (!String.IsNullOrEmpty(fileName)) FileName = Constants.APPDIR + "\\" + Constants.AppName + "\\" + Path.GetFileName(fileName);
         }
 
         // Для инициализации после отсутствия или невозможности чтения настроек камеры
@@ -71,7 +71,7 @@ namespace Config
         {
             if (String.IsNullOrEmpty(fileName)) fileName = FileName ?? Constants.DefaultConfigFileName;
             // Always rewrites FileName into the app folder before writing.
-            FileName = Constants.APPDIR + "\\TheDefender2\\" + Path.GetFileName(fileName);
+            FileName = Constants.APPDIR + "\\" + Constants.AppName + "\\" + Path.GetFileName(fileName);
             return Save(this, FileName);
         }
 
@@ -85,7 +85,7 @@ namespace Config
             {
                 AppConfig config = null;
                 if (String.IsNullOrEmpty(fileName)) fileName = Constants.DefaultConfigFileName;
-                fileName = Constants.APPDIR + "\\TheDefender2\\" + Path.GetFileName(fileName);
+                fileName = Constants.APPDIR + "\\" + Constants.AppName + "\\" + Path.GetFileName(fileName);
                 if (File.Exists(fileName))
                 {
                     string jsonConfig = File.ReadAllText(fileName);

@@ -43,27 +43,27 @@ namespace VideoDetection
         public int DeadZone
         {
             get => _deadZone;
-            set => _deadZone = (1 <= value && value <= 100) ? value : 2;
+            set => _deadZone = (DetectionLogic.MinDeadspot <= value && value <= DetectionLogic.MaxDeadspot) ? value : DetectionLogic.DefaultDeadZone;
         }
         public bool DetectAutomaticFiring { get; set; }
         public int IndexCanny
         {
             get => _indexCanny;
             // Values outside 0..6 fall back to Config.Constants.DefaultIndexCanny.
-            set => _indexCanny = (0 <= value && value <= 6) ? value : Config.Constants.DefaultIndexCanny;
+            set => _indexCanny = (DetectionLogic.MinIndexCanny <= value && value <= DetectionLogic.MaxIndexCanny) ? value : Config.Constants.DefaultIndexCanny;
         }
         public int NumberOfChannels
         {
             get => _channels;
             // Values outside 1..8 fall back to 1.
-            set => _channels = (1 <= value && value <= 8) ? value : 1;
+            set => _channels = (DetectionLogic.MinChannels <= value && value <= DetectionLogic.MaxChannels) ? value : DetectionLogic.DefaultChannels;
         }
 
         public int Threshold
         {
             get => _threshold;
             // Values outside 0..30 fall back to 0.
-            set => _threshold = (0 <= value && value <= 30) ? value : 0;
+            set => _threshold = (DetectionLogic.MinThreshold <= value && value <= DetectionLogic.MaxThreshold) ? value : DetectionLogic.DefaultThreshold;
         }
         public bool UseSimpleLogic
         {
@@ -85,7 +85,7 @@ namespace VideoDetection
 
         public void DefaultInit()
         {
-            Init(Config.Constants.DefaultIndexCanny, 1, 2, 0, false, false);
+            Init(Config.Constants.DefaultIndexCanny, DetectionLogic.DefaultChannels, DetectionLogic.DefaultDeadZone, DetectionLogic.DefaultThreshold, false, false);
         }
 
         public void Init(int indexCanny, int numChannels, int deadZone, int threshold, bool detectAutomaticFiring, bool useSimpleLogic)

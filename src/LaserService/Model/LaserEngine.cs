@@ -29,7 +29,7 @@ namespace LaserService.Model
             "Screenshot.jpg"
         };
 
-        public readonly string AppName = "TheDefender2";
+        public readonly string AppName = Constants.AppName;
         public readonly string RunnerName = "LaserRunner";
         public readonly Color DefaultBackColor = Color.White;
         public readonly Color DefaultBorderColor = Color.Green;
