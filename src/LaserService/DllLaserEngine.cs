@@ -169,9 +169,9 @@ namespace LaserService
         }
 
         [DllExport("CalibrationEnd", CallingConvention.StdCall)]
-        public static double CalibrationEnd(double candyIndex, string fileName)
+        public static double CalibrationEnd(double cannyIndex, string fileName)
         {
-            return (int)(Engine?.CalibrationEnd((int)candyIndex, fileName) ?? StatusCode.GRABBER_NotExist);
+            return (int)(Engine?.CalibrationEnd((int)cannyIndex, fileName) ?? StatusCode.GRABBER_NotExist);
         }
 
         [DllExport("GetBrightness", CallingConvention.StdCall)]
