@@ -231,7 +231,7 @@ namespace LaserService
         {
             // The explicit null check is needed because serializing a null result would give
             // "null" instead of the empty string the host expects.
-            return Engine != null ? JsonConvert.SerializeObject(Engine?.GetResolution()) : "";
+            return Engine != null ? JsonConvert.SerializeObject(Engine.GetResolution()) : "";
         }
 
         [DllExport("SetResolution", CallingConvention.StdCall)]

@@ -440,7 +440,7 @@ namespace VideoDetection
             if (points != null)
             {
                 // Expects at least four points; more are ignored.
-                for (int i = 0; i < 4; i++) SetCoordinateInt((Coordinate)i, points[i].X, points[i].Y);
+                for (int i = 0; i < 4; i++) SetCoordinateInt(i, points[i].X, points[i].Y);
                 return CalculateParams();
             }
             ClearZone();
@@ -562,11 +562,11 @@ namespace VideoDetection
         {
             if (IsEmpty) return false;
             // Ширина верхней линии
-            TopWidth = _pixels[(int)Coordinate.Right].X - _pixels[(int)Coordinate.Min].X;
+            TopWidth = _pixels[Coordinate.Right].X - _pixels[Coordinate.Min].X;
             // Ширина нижней линии
-            BottomWidth = _pixels[(int)Coordinate.Max].X - _pixels[(int)Coordinate.Left].X;
+            BottomWidth = _pixels[Coordinate.Max].X - _pixels[Coordinate.Left].X;
             // Высота
-            Height = _pixels[(int)Coordinate.Max].Y - _pixels[(int)Coordinate.Right].Y;
+            Height = _pixels[Coordinate.Max].Y - _pixels[Coordinate.Right].Y;
             // A degenerate or inverted quadrilateral wipes both the corners and all settings,
             // including the min field and sensitivity.
             if (TopWidth < 1 || BottomWidth < 1 || Height < 1)
@@ -577,8 +577,8 @@ namespace VideoDetection
             else
             {
                 // Количество видимых пикселей(сверху и снизу) разницы координат между соответствующими точками
-                _tangent1   = (float)(_pixels[(int)Coordinate.Min].X - _pixels[(int)Coordinate.Left].X) / Height;
-                _tangent2   = (float)(_pixels[(int)Coordinate.Max].X - _pixels[(int)Coordinate.Right].X) / Height;
+                _tangent1   = (float)(_pixels[Coordinate.Min].X - _pixels[Coordinate.Left].X) / Height;
+                _tangent2   = (float)(_pixels[Coordinate.Max].X - _pixels[Coordinate.Right].X) / Height;
                 // Width growth per row from top to bottom edge, e.g. top 100, bottom 140, height
                 // 200 gives 0.2.
                 _sizeRatio  = (float)(BottomWidth - TopWidth) / Height;
@@ -616,12 +616,12 @@ namespace VideoDetection
             // steeper edges fail, and an already flat edge succeeds.
             if (0f < angle && angle <= LimitHorizonAngle)
             {
-                int second = isTop ? (int)Coordinate.Min : (int)Coordinate.Max;
+                int first = isTop ? Coordinate.Min : Coordinate.Max;
                 // Uses corner pairs 0,1 and 2,3, so Min and Max must be the first corner of each
                 // edge.
-                int y = isTop ? Math.Min(_pixels[second].Y, _pixels[second + 1].Y) : Math.Max(_pixels[second].Y, _pixels[second + 1].Y);
-                _pixels[second].Y = y;
-                _pixels[second + 1].Y = y;
+                int y = isTop ? Math.Min(_pixels[first].Y, _pixels[first + 1].Y) : Math.Max(_pixels[first].Y, _pixels[first + 1].Y);
+                _pixels[first].Y = y;
+                _pixels[first + 1].Y = y;
                 // The levelled corners go through SetAllCoordinates, so the saved corners, the
                 // grid and the mapping all follow them.
                 SetAllCoordinates(_pixels);

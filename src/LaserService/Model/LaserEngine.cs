@@ -532,7 +532,6 @@ namespace LaserService.Model
             if (result != SGrabber.StatusCode.NoError)
                 return result;
             DebugOut("Завершение автоматической калибровки...");
-            var grabber = _engine.Grabber;
             var zone = _engine.Zone;
             DebugOut($"Разрешение изображения на экране: {zone.TargetWidth} : {zone.TargetHeight}");
             _engine.Stop();
